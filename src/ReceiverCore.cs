@@ -265,7 +265,7 @@ public class ReceiverCore
         discoveryUdp = new UdpClient { EnableBroadcast = true };
         new Thread(() =>
         {
-            var broadcast = new IPEndPoint(IPAddress.Broadcast, DISCOVERY_PORT);
+            var broadcast = new IPEndPoint(GetBroadcastAddress(), DISCOVERY_PORT);
             while (isRunning)
             {
                 try
@@ -289,7 +289,7 @@ public class ReceiverCore
         heartbeatUdp = new UdpClient { EnableBroadcast = true };
         new Thread(() =>
         {
-            var broadcast = new IPEndPoint(IPAddress.Broadcast, HEARTBEAT_PORT);
+            var broadcast = new IPEndPoint(GetBroadcastAddress(), HEARTBEAT_PORT);
             while (isRunning)
             {
                 try
@@ -302,6 +302,16 @@ public class ReceiverCore
             }
         })
         { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// Discovery and heartbeat go to the address in the VSTEER_BROADCAST environment variable, or
+    /// to the broadcast address when it is unset.
+    /// </summary>
+    private static IPAddress GetBroadcastAddress()
+    {
+        string address = Environment.GetEnvironmentVariable("VSTEER_BROADCAST");
+        return string.IsNullOrEmpty(address) ? IPAddress.Broadcast : IPAddress.Parse(address);
     }
 
     // ---------------- INACTIVITY MONITOR ----------------
@@ -394,7 +404,7 @@ public class ReceiverCore
     /// </summary>
     private static int ToVJoyAxis(float v)
     {
-        v = Math.Clamp(v, -1f, 1f);
+        v = Math.Max(-1f, Math.Min(1f, v));
         return (int)((v * 0.5f + 0.5f) * 32767);
     }
 
@@ -403,7 +413,7 @@ public class ReceiverCore
     /// </summary>
     private static int ToVJoyAxis01(float v)
     {
-        v = Math.Clamp(v, 0f, 1f);
+        v = Math.Max(0f, Math.Min(1f, v));
         return (int)(v * 32767);
     }
 }

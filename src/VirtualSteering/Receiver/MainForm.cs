@@ -289,6 +289,7 @@ namespace VirtualSteering.Receiver
             // 
             // btnStart
             // 
+            btnStart.AutoSize = true;
             btnStart.Location = new Point(40, 321);
             btnStart.Name = "btnStart";
             btnStart.Size = new Size(94, 29);
@@ -348,7 +349,7 @@ namespace VirtualSteering.Receiver
             txtPhoneIp.Enabled = false;
             txtPhoneIp.Location = new Point(40, 241);
             txtPhoneIp.Name = "txtPhoneIp";
-            txtPhoneIp.PlaceholderText = "Phone IP (e.g. 192.168.43.1)";
+            new ToolTip(components).SetToolTip(txtPhoneIp, "Phone IP (e.g. 192.168.43.1)");
             txtPhoneIp.Size = new Size(201, 27);
             txtPhoneIp.TabIndex = 8;
             // 

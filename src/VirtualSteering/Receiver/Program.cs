@@ -17,4 +17,14 @@ namespace VirtualSteering.Receiver
             Application.Run(new MainForm());
         }
     }
+
+    static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            // This must run before any window is created.
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
 }
