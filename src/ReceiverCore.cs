@@ -77,7 +77,6 @@ public class ReceiverCore
         if (isRunning) return;
         usePullMode = enablePullMode;
         pcName = string.IsNullOrWhiteSpace(pcNameInput) ? Environment.MachineName : pcNameInput;
-        isRunning = true;
         lockedEndpoint = null;
 
         // vJoy setup
@@ -94,6 +93,9 @@ public class ReceiverCore
         {
             throw new Exception($"vJoy device {VJOY_ID} busy or missing.");
         }
+        // Set once the device is held, so a vJoy failure leaves the receiver stopped and a later
+        // Start runs again.
+        isRunning = true;
 
         // push UDP listener (when pushing, phone sends to PC)
         try { pushUdp = new UdpClient(PREFERRED_DATA_PORT); actualDataPort = PREFERRED_DATA_PORT; }
@@ -106,10 +108,14 @@ public class ReceiverCore
 
         if (usePullMode)
         {
-            // This check runs after vJoy acquisition and socket setup, so a missing IP throws with
-            // isRunning already true and those resources open.
-            if (string.IsNullOrEmpty(phoneIp)) throw new Exception("Pull mode requires phone IP.");
-            StartPullMode(phoneIp);
+            // A missing or malformed phone address stops what was opened above before the error
+            // reaches the caller, so a later Start runs again.
+            try
+            {
+                if (string.IsNullOrEmpty(phoneIp)) throw new Exception("Pull mode requires phone IP.");
+                StartPullMode(phoneIp);
+            }
+            catch { Stop(); throw; }
         }
         else
         {

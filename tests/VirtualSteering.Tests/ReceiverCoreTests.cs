@@ -85,6 +85,12 @@ namespace VirtualSteering.Tests
         {
             using var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 8092));
             phone.Client.ReceiveTimeout = 3000;
+            // A missing or malformed phone address fails and leaves the receiver stopped.
+            foreach (string badIp in new[] { null, "phone" })
+            {
+                Assert.ThrowsAny<Exception>(() => receiver.Start("", true, badIp));
+                Assert.False(receiver.IsRunning);
+            }
             receiver.Start("", true, "127.0.0.1");
 
             var pc = new IPEndPoint(IPAddress.Any, 0);
