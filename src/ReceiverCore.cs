@@ -136,6 +136,8 @@ public class ReceiverCore
         try { discoveryUdp?.Close(); } catch { }
         try { heartbeatUdp?.Close(); } catch { }
         try { pullUdp?.Close(); } catch { }
+        // Released so other programs can acquire the device while the receiver is stopped.
+        joystick.RelinquishVJD(VJOY_ID);
         pushUdp = null;
         pullUdp = null;
     }

@@ -27,7 +27,7 @@ namespace vJoyInterfaceWrap
     public class vJoy
     {
         /// <summary>
-        /// Devices acquired by this process; they stay owned for the whole process.
+        /// Devices acquired by this process and not yet relinquished.
         /// </summary>
         private static readonly HashSet<uint> ownedDevices = new HashSet<uint>();
 
@@ -63,6 +63,14 @@ namespace vJoyInterfaceWrap
                 ownedDevices.Add(rID);
             }
             return true;
+        }
+
+        public void RelinquishVJD(uint rID)
+        {
+            lock (ownedDevices)
+            {
+                ownedDevices.Remove(rID);
+            }
         }
 
         public bool SetAxis(int value, uint rID, HID_USAGES axis)
