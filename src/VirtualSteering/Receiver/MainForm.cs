@@ -162,10 +162,9 @@ namespace VirtualSteering.Receiver
         {
             if (e.KeyCode == Keys.Enter)
             {
-                // Enter applies the same check as leaving the box, then moves focus to Start; the
-                // key press itself is suppressed.
-                txtPullRateHz_Leave(sender, EventArgs.Empty);
-                btnStart.Focus();
+                // Enter moves focus to Start, and leaving the box runs its check once; the check is
+                // called here only if focus could not move. The key press itself is suppressed.
+                if (!btnStart.Focus()) txtPullRateHz_Leave(sender, EventArgs.Empty);
                 e.SuppressKeyPress = true;
             }
         }
