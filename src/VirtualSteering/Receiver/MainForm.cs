@@ -216,7 +216,7 @@ namespace VirtualSteering.Receiver
             }
         }
 
-        private void label2_Click(object? sender, EventArgs e)
+        private void lblPullRateHint_Click(object? sender, EventArgs e)
         {
         }
 
@@ -248,8 +248,8 @@ namespace VirtualSteering.Receiver
             txtPhoneIp = new TextBox();
             lblInputHz = new Label();
             txtPullRateHz = new TextBox();
-            label1 = new Label();
-            label2 = new Label();
+            lblPullRateRange = new Label();
+            lblPullRateHint = new Label();
             SuspendLayout();
             // 
             // lblPcName
@@ -369,35 +369,35 @@ namespace VirtualSteering.Receiver
             txtPullRateHz.TabIndex = 10;
             txtPullRateHz.Leave += txtPullRateHz_Leave;
             // 
-            // label1
+            // lblPullRateRange
             // 
-            label1.AutoSize = true;
-            label1.ForeColor = Color.DimGray;
-            label1.Location = new Point(247, 278);
-            label1.Name = "label1";
-            label1.Size = new Size(130, 20);
-            label1.TabIndex = 11;
-            label1.Text = "Range: 1 - 1000Hz";
+            lblPullRateRange.AutoSize = true;
+            lblPullRateRange.ForeColor = Color.DimGray;
+            lblPullRateRange.Location = new Point(247, 278);
+            lblPullRateRange.Name = "lblPullRateRange";
+            lblPullRateRange.Size = new Size(130, 20);
+            lblPullRateRange.TabIndex = 11;
+            lblPullRateRange.Text = "Range: 1 - 1000Hz";
             // 
-            // label2
+            // lblPullRateHint
             // 
-            label2.AutoSize = true;
-            label2.Font = new Font("Segoe UI", 7F);
-            label2.ForeColor = Color.Red;
-            label2.Location = new Point(40, 298);
-            label2.Name = "label2";
-            label2.Size = new Size(216, 15);
-            label2.TabIndex = 12;
-            label2.Text = "Higher = smoother, more battery usage";
-            label2.Click += label2_Click;
+            lblPullRateHint.AutoSize = true;
+            lblPullRateHint.Font = new Font("Segoe UI", 7F);
+            lblPullRateHint.ForeColor = Color.Red;
+            lblPullRateHint.Location = new Point(40, 298);
+            lblPullRateHint.Name = "lblPullRateHint";
+            lblPullRateHint.Size = new Size(216, 15);
+            lblPullRateHint.TabIndex = 12;
+            lblPullRateHint.Text = "Higher = smoother, more battery usage";
+            lblPullRateHint.Click += lblPullRateHint_Click;
             // 
             // MainForm
             // 
             AutoScaleDimensions = new SizeF(8F, 20F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(682, 460);
-            Controls.Add(label2);
-            Controls.Add(label1);
+            Controls.Add(lblPullRateHint);
+            Controls.Add(lblPullRateRange);
             Controls.Add(txtPullRateHz);
             Controls.Add(lblInputHz);
             Controls.Add(txtPhoneIp);
@@ -432,8 +432,8 @@ namespace VirtualSteering.Receiver
         private TextBox txtPhoneIp;
         private Label lblInputHz;
         private TextBox txtPullRateHz;
-        private Label label1;
-        private Label label2;
+        private Label lblPullRateRange;
+        private Label lblPullRateHint;
 
         #endregion
     }
