@@ -399,7 +399,7 @@ public class ReceiverCore
         joystick.SetBtn(mapBtn == 1, VJOY_ID, 20);
         joystick.SetBtn(nitro == 1, VJOY_ID, 21);
 
-        // custom buttons startin at 1..6
+        // custom buttons starting at 1..6
         for (uint i = 0; i < 6; i++)
         {
             // Custom buttons take vJoy buttons 1 to 6; 7 to 10 stay unused.
